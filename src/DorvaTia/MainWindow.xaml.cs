@@ -345,7 +345,7 @@ public partial class MainWindow : Window
     private async Task CreateNewDocumentAsync()
     {
         if (!await PreserveCurrentBeforeSwitchAsync()) return;
-        NavigateToLocalEditor();
+        if (!_editorReady) NavigateToLocalEditor();
         var file = new LocalDocumentFile("Untitled document",
             "<h1>Untitled document</h1><p>Start writing your document here.</p>");
         await LoadSnapshotIntoEditorAsync(file, DraftPath, markUnsaved: true);
