@@ -16,8 +16,6 @@ public class App : System.Windows.Application
     }
 
     [STAThread]
-    [System.Diagnostics.DebuggerNonUserCode]
-    [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "10.0.12.0")]
     public static void Main()
     {
         new App().Run();
