@@ -180,7 +180,7 @@ public partial class MainWindow : Window
                 await SaveAsAsync();
                 break;
             case "dorvatia-open-local":
-                await Open_ClickAsync();
+                await OpenDocumentAsync();
                 break;
             case "dorvatia-new-local":
                 await CreateNewDocumentAsync();
@@ -306,9 +306,9 @@ public partial class MainWindow : Window
         return new LocalDocumentFile(title, html);
     }
 
-    private async void Open_Click(object sender, RoutedEventArgs e) => await Open_ClickAsync();
+    private async void Open_Click(object sender, RoutedEventArgs e) => await OpenDocumentAsync();
 
-    private async Task Open_ClickAsync()
+    private async Task OpenDocumentAsync()
     {
         if (!await PreserveCurrentBeforeSwitchAsync()) return;
         var dialog = new OpenFileDialog
