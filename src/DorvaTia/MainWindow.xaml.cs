@@ -146,7 +146,7 @@ public partial class MainWindow : Window
                 _editorReady = true;
                 if (!string.IsNullOrWhiteSpace(_documentToOpen))
                 {
-                    var requested = _documentToOpen!;
+                    var requested = _documentToOpen;
                     _documentToOpen = null;
                     await LoadDocumentAsync(requested);
                 }
@@ -432,9 +432,8 @@ public partial class MainWindow : Window
         if (_currentDocument is null || string.IsNullOrWhiteSpace(_documentPath)) return;
         var targetRevision = _documentRevision;
         var snapshot = _currentDocument;
-        var file = new LocalDocumentFile(snapshot.Title, snapshot.ContentHtml);
-        var json = JsonSerializer.Serialize(new { format = "vibedoc", version = 1, title = file.Title,
-            content_html = file.ContentHtml }, new JsonSerializerOptions { WriteIndented = true });
+        var json = JsonSerializer.Serialize(new { format = "vibedoc", version = 1, title = snapshot.Title,
+            content_html = snapshot.ContentHtml }, new JsonSerializerOptions { WriteIndented = true });
         var targetPath = Path.GetFullPath(_documentPath);
         var directory = Path.GetDirectoryName(targetPath)
             ?? throw new InvalidOperationException("The document path is not valid.");
